@@ -1,0 +1,68 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using AddinExpress.MSO;
+using OutlookHost;
+using RenneTra;
+
+namespace RenneTra.Tests
+{
+    /// <summary>
+    /// One UI thread with its message loop and WinForms synchronization context, as Outlook's; tests
+    /// run the host and the add-in on it and drive its windows from the test thread.
+    /// </summary>
+    public static class Ui
+    {
+        static readonly Control invoker;
+
+        static Ui()
+        {
+            var ready = new ManualResetEventSlim();
+            Control created = null;
+            var thread = new Thread(() =>
+            {
+                created = new Control();
+                created.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            invoker = created;
+        }
+
+        public static T Run<T>(Func<T> f) => (T)invoker.Invoke(f);
+        public static void Run(Action a) => invoker.Invoke(a);
+        public static void Post(Action a) => invoker.BeginInvoke(a);
+
+        /// <summary>Polls on the UI thread until probe gives a value.</summary>
+        public static T WaitFor<T>(Func<T> probe, int milliseconds = 15000) where T : class
+        {
+            var until = DateTime.Now.AddMilliseconds(milliseconds);
+            while (true)
+            {
+                var value = Run(probe);
+                if (value != null) return value;
+                if (DateTime.Now > until) throw new TimeoutException("Timed out waiting for " + typeof(T).Name);
+                Thread.Sleep(50);
+            }
+        }
+
+        public static T WaitForForm<T>(int milliseconds = 15000) where T : Form =>
+            WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible), milliseconds);
+
+        /// <summary>Outlook's start: registers the add-in and loads it into a new in-memory Outlook.</summary>
+        public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
+        {
+            AddinModule.AddinRegister(typeof(AddinModule));
+            return Run(() =>
+            {
+                var app = new OutlookApplication();
+                var module = ADXAddinModule.LoadRegistered(app).Single();
+                return (app, module);
+            });
+        }
+    }
+}
