@@ -217,7 +217,7 @@ namespace RenneTra
                         }
                     }
 
-                    Marshal.ReleaseComObject(recipient);
+                    Helper.ComRelease(recipient);
                 }
 
                 string subject = mail.Subject ?? string.Empty;
@@ -376,7 +376,7 @@ namespace RenneTra
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(entry);
+                    Helper.ComRelease(entry);
                 }
             }
             return smtpAddress;
@@ -521,7 +521,7 @@ namespace RenneTra
                     string attFileName = attachment.FileName;
                     // Release the COM object once FileName has been read. Removal goes through the
                     // collection by index.
-                    Marshal.ReleaseComObject(attachment);
+                    Helper.ComRelease(attachment);
                     if (!skipAttachmentList.Exists(x => x == attFileName))
                     {
                         att.Remove(i);

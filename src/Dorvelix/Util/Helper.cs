@@ -27,7 +27,7 @@ namespace Dorvelix.Util
                 if (ns != null)
                 {
                     retval = ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDrafts);
-                    Marshal.ReleaseComObject(ns);
+                    ComRelease(ns);
                 }
             }
             catch (System.Exception)
@@ -98,7 +98,7 @@ namespace Dorvelix.Util
                         }
                         // Every folder that does not match is released at once, so only the
                         // matching folder is still referenced when the loop exits.
-                        if (SelectedFolder != null) Marshal.ReleaseComObject(SelectedFolder);
+                        if (SelectedFolder != null) ComRelease(SelectedFolder);
                         SelectedFolder = null;
                     }
                 }
@@ -117,8 +117,8 @@ namespace Dorvelix.Util
 
                 try
                 {
-                    if (folder_Inbox != null) Marshal.ReleaseComObject(folder_Inbox);
-                    if (inbox != null) Marshal.ReleaseComObject(inbox);
+                    if (folder_Inbox != null) ComRelease(folder_Inbox);
+                    if (inbox != null) ComRelease(inbox);
                 }
                 catch (System.Exception e)
                 {
@@ -483,7 +483,7 @@ namespace Dorvelix.Util
                     {
                         // The Exchange user object is released even when reading
                         // PrimarySmtpAddress throws.
-                        Marshal.ReleaseComObject(exchUser);
+                        ComRelease(exchUser);
                     }
                 }
             }
