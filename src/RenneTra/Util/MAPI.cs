@@ -5,6 +5,14 @@ namespace RenneTra.Util
 {
     public static class MAPI
     {
-        public static bool IsEmbeddedAttachment(Attachment att) { throw new NotImplementedException(); }
+        /// <summary>
+        /// True for attachments that are not plain files: embedded Outlook items and OLE objects.
+        /// The send path leaves them in the mail.
+        /// </summary>
+        public static bool IsEmbeddedAttachment(Attachment att)
+        {
+            OlAttachmentType type = att.Type;
+            return type == OlAttachmentType.olEmbeddeditem || type == OlAttachmentType.olOLE;
+        }
     }
 }
