@@ -223,8 +223,9 @@ namespace TransferService
                 using (var f = File.OpenRead(FilePath(t, t.files[i]))) { c.Response.ContentLength64 = f.Length; f.CopyTo(c.Response.OutputStream); }
                 return;
             }
-            var query = "?" + (r == null ? "" : "r=" + r.key + "&") + (pw == null ? "" : "pw=" + Uri.EscapeDataString(pw));
-            var rows = t.files.Select((f, i) => $"<tr><td>{Enc(f.path)}</td><td><a href=\"/t/{t.id}/file/{i}{query}\">{Enc(f.name)}</a></td><td>{f.size:N0} bytes</td></tr>");
+            var query = string.Join("&", new[] { r == null ? null : "r=" + r.key, pw == null ? null : "pw=" + Uri.EscapeDataString(pw) }.Where(q => q != null));
+            if (query.Length > 0) query = "?" + query;
+            var rows = t.files.Select((f, i) => $"<tr><td>{Enc(f.path)}</td><td><a href=\"{Enc($"/t/{t.id}/file/{i}{query}")}\">{Enc(f.name)}</a></td><td>{f.size:N0} bytes</td></tr>");
             Page(c, Enc(t.subject), $"<p>From {Enc(t.sender)}{(r == null ? "" : " to " + Enc(r.email))}, {(t.days < 0 ? "available without end" : "available until " + t.created.AddDays(t.days).ToString("yyyy-MM-dd"))}.</p>" +
                 $"<p>{Enc(t.message)}</p><table><tr><th>Folder</th><th>File</th><th>Size</th></tr>{string.Concat(rows)}</table>");
         }
