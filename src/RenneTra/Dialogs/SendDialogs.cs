@@ -32,6 +32,13 @@ namespace RenneTra.Dialogs
             ClientSize = new Size(x + 392, messageLabel.Bottom + 52);
         }
 
+        /// <summary>The accept button starts with the focus, so Enter gives it.</summary>
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            (AcceptButton as Control)?.Focus();
+        }
+
         /// <summary>Adds a button to the right of the bottom row; the first one added sits rightmost.</summary>
         protected Button AddButton(string text, DialogResult result)
         {
