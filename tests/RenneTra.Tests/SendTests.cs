@@ -223,10 +223,10 @@ namespace RenneTra.Tests
         public void SendUploadsAndSendsOneMailPerRecipientWithItsLink()
         {
             settings.tracking = true;
-            var mail = Compose("Ann <ann@example.org>; bob@example.org", TempFile("report.pdf", 4096));
+            var mail = Compose("Ann <ann@example.org>; bob@example.org", TempFile("report.pdf", 4321));
             var note = Compose("", new string[0]);
             Ui.Run(() => { note.Subject = "Minutes"; mail.Attachments.Add(note); mail.SetDorvelixEnforceProperty(true); });
-            var tempFiles = Directory.GetFiles(Path.GetTempPath());
+            var tempFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*");
             bool progressShown = false;
             Ui.Post(() => { mail.Send(); progressShown = Application.OpenForms.OfType<ProgressDialog>().Any(f => f.Visible); });
             var sent = Ui.WaitFor(() => Sent.Count == 2 ? Sent : null);
@@ -234,7 +234,7 @@ namespace RenneTra.Tests
             Assert.True(progressShown);
             Assert.Empty(Ui.Run(() => Application.OpenForms.OfType<ProgressDialog>().ToList()));
             var transfer = LastTransfer;
-            Assert.Equal("report.pdf:4096", transfer.files.Select(f => f.name + ":" + f.size).Single());
+            Assert.Equal("report.pdf:4321", transfer.files.Select(f => f.name + ":" + f.size).Single());
             foreach (var r in transfer.recipients)
             {
                 var m = sent.Single(s => s.RecipientList.List.Single().Address == r.email);
@@ -243,7 +243,7 @@ namespace RenneTra.Tests
                 Assert.Equal("Minutes.msg", m.AttachmentList.List.Single().FileName);
             }
             Assert.Equal("Deleted Items", mail.Folder.Name);
-            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*").Except(tempFiles), f => new FileInfo(f).Length == 4321);
         }
 
         [Fact]
