@@ -229,13 +229,26 @@ namespace AddinExpress.MSO
                     using (var key = addins.OpenSubKey(name))
                     {
                         if (Convert.ToInt32(key.GetValue("LoadBehavior", 0)) != 3) continue;
-                        var type = System.Reflection.Assembly.LoadFrom((string)key.GetValue("Assembly")).GetType((string)key.GetValue("Class"), true);
+                        string location = (string)key.GetValue("Assembly");
+                        ResolveFrom(System.IO.Path.GetDirectoryName(location));
+                        var type = System.Reflection.Assembly.LoadFrom(location).GetType((string)key.GetValue("Class"), true);
                         var module = (ADXAddinModule)Activator.CreateInstance(type);
                         modules.Add(module);
                         module.Connect(app);
                     }
             }
             return modules;
+        }
+
+        /// <summary>An add-in's references come from its own folder, as in the add-in's own domain.</summary>
+        static readonly HashSet<string> resolved = new HashSet<string>();
+        static void ResolveFrom(string folder)
+        {
+            if (resolved.Add(folder)) AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+            {
+                string path = System.IO.Path.Combine(folder, new System.Reflection.AssemblyName(e.Name).Name + ".dll");
+                return System.IO.File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
+            };
         }
     }
 }
