@@ -104,7 +104,7 @@ namespace OutlookHost
         public void ShowTabs(string select = null)
         {
             var selected = SelectedTab;
-            var shown = pages.Where(p => p.context == null || ContextShown(p.context)).Select(p => p.page).ToArray();
+            var shown = pages.Where(p => p.context == null || ContextShown(p.context)).OrderBy(p => p.context != null).Select(p => p.page).ToArray();
             if (shown.SequenceEqual(TabPages.Cast<TabPage>())) return;
             TabPages.Clear();
             TabPages.AddRange(shown);
