@@ -6,6 +6,9 @@ using AddinExpress.MSO;
 using OutlookHost;
 using RenneTra;
 
+// One UI thread, one Outlook registration and one Settings per process: the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenneTra.Tests
 {
     /// <summary>
@@ -53,16 +56,24 @@ namespace RenneTra.Tests
         public static T WaitForForm<T>(int milliseconds = 15000) where T : Form =>
             WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible), milliseconds);
 
-        /// <summary>Outlook's start: registers the add-in and loads it into a new in-memory Outlook.</summary>
+        /// <summary>
+        /// Outlook's start as the host makes it: the add-in registered through its
+        /// [ComRegisterFunction], then Program.Start (explorer, registered add-ins) on the UI thread;
+        /// the service address and update feed point at the transfer-service stand-in.
+        /// </summary>
         public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
         {
-            AddinModule.AddinRegister(typeof(AddinModule));
+            _ = Service.Url;
+            Program.Register(typeof(AddinModule).Assembly.Location, true);
             return Run(() =>
             {
-                var app = new OutlookApplication();
-                var module = ADXAddinModule.LoadRegistered(app).Single();
-                return (app, module);
+                var explorer = Program.Start();
+                return (explorer.App, explorer.Addins.Single());
             });
         }
+
+        /// <summary>The first control of type T under root whose Text or Name is text (any, when text is null).</summary>
+        public static T Find<T>(Control root, string text = null) where T : Control =>
+            root.Controls.Cast<Control>().Select(c => c is T t && (text == null || c.Text == text || c.Name == text) ? t : Find<T>(c, text)).FirstOrDefault(c => c != null);
     }
 }
