@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AddinExpress.MSO;
 using Microsoft.Office.Interop.Outlook;
+using Microsoft.Win32;
 using Application = System.Windows.Forms.Application;
 
 namespace OutlookHost
@@ -44,14 +45,15 @@ namespace OutlookHost
         }
 
         /// <summary>
-        /// Outlook's start, on the calling (UI) thread: the explorer window and the WinForms
-        /// synchronization context first, then a couple of received mails and every registered
-        /// add-in; gives the explorer, shown.
+        /// Outlook's start, on the calling (UI) thread: its version recorded as an installed Outlook
+        /// 2016 has it, the explorer window and the WinForms synchronization context first, then a
+        /// couple of received mails and every registered add-in; gives the explorer, shown.
         /// </summary>
         public static ExplorerWindow Start()
         {
             if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            using (var version = Registry.ClassesRoot.CreateSubKey(@"Outlook.Application\CurVer")) version.SetValue("", "Outlook.Application.16");
             var app = new OutlookApplication();
             var explorer = new ExplorerWindow(app);
             explorer.CreateControl();

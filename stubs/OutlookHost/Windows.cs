@@ -338,7 +338,9 @@ namespace OutlookHost
             Bounds = inspector.Bounds;
             Ribbon.Clicking = () => app.LastActiveInspector = inspector;
             var own = Ribbon.Tab(compose ? "TabNewMailMessage" : "TabReadMessage", "Message");
-            if (compose) own.Controls.Add(Ribbon.Group("Include", Ribbon.Button("Attach File", null, true, () => { Ribbon.Clicking(); explorer.AttachFile(mail, kind, inspector, this); })));
+            own.Controls.Add(compose
+                ? Ribbon.Group("Include", Ribbon.Button("Attach File", null, true, () => { Ribbon.Clicking(); explorer.AttachFile(mail, kind, inspector, this); }))
+                : Ribbon.Group("Delete", Ribbon.Button("Delete", null, true, mail.Delete)));
             Ribbon.AddModules(explorer.Addins, kind, inspector);
             var send = new Button { Text = "Send" };
             send.Click += (s, e) => { Ribbon.Clicking(); mail.Send(); };
