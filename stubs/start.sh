@@ -8,16 +8,17 @@ host=stubs/OutlookHost/bin/Debug/net48/OutlookHost.exe
 addin=src/RenneTra/bin/Debug/net48/RenneTra.dll
 server=stubs/TransferService/bin/Debug/net48/TransferService.exe
 stale() { [ ! -f "$1" ] || [ -n "$(find "${@:2}" -newer "$1" -type f \( -name '*.cs' -o -name '*.csproj' -o -name '*.resx' -o -name '*.png' \) -not -path '*/obj/*' | head -1)" ]; }
-if stale "$addin" src stubs/OutlookHost; then dotnet build src/RenneTra; fi
+if stale "$addin" src stubs/OutlookHost || [ ! -f "$host" ]; then dotnet build src/RenneTra; fi
 if stale "$server" stubs/TransferService; then dotnet build stubs/TransferService; fi
 
-port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+while port=$((20000 + RANDOM % 30000)); (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do :; done
 data=${TRANSFER_DATA:-${XDG_DATA_HOME:-$HOME/.local/share}/dorvelix-transfer-stand-in}
 mono "$server" "$port" "$data" stubs/TransferService/accounts.json "${NEWEST_VERSION:-4.2.0}" &
 server_pid=$!
 trap 'kill $server_pid 2>/dev/null' EXIT
 for i in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 
+echo "Sign in with an account of stubs/TransferService/accounts.json (the demo account: demo@dorvelix.example, demo1234)."
 export DORVELIX_SERVICE_URL=http://127.0.0.1:$port DORVELIX_UPDATE_URL=http://127.0.0.1:$port/update
 mono "$host" --register "$addin"
 mono "$host"
