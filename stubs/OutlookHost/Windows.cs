@@ -153,21 +153,22 @@ namespace OutlookHost
         {
             Mail = mail;
             Dock = DockStyle.Fill;
-            var fields = new Panel { Dock = DockStyle.Fill };
+            var fields = new Panel { Dock = DockStyle.Fill, TabIndex = 0 };
             var rows = compose
                 ? new[] { Field("To", mail.To, v => mail.To = v), Field("Cc", mail.CC, v => mail.CC = v), Field("Bcc", mail.BCC, v => mail.BCC = v), Field("Subject", mail.Subject, v => mail.Subject = v) }
                 : new[] { Field("From", mail.RecipientList.Line(OlMailRecipientType.olOriginator), null), Field("To", mail.To, null), Field("Cc", mail.CC, null), Field("Subject", mail.Subject, null) };
+            for (int i = 0; i < rows.Length; i++) rows[i].TabIndex = i;
             fields.Controls.AddRange(rows.Reverse().ToArray());
-            var side = new FlowLayoutPanel { Dock = DockStyle.Left, Width = buttons.Length > 0 ? 84 : 0, FlowDirection = FlowDirection.TopDown };
+            var side = new FlowLayoutPanel { TabIndex = 1, Dock = DockStyle.Left, Width = buttons.Length > 0 ? 84 : 0, FlowDirection = FlowDirection.TopDown };
             foreach (var b in buttons) b.Size = new Size(74, b.Text == "Send" ? 56 : 26);
             side.Controls.AddRange(buttons);
-            var head = new Panel { Dock = DockStyle.Top, Height = rows.Length * 26 + 6 };
+            var head = new Panel { Dock = DockStyle.Top, Height = rows.Length * 26 + 6, TabIndex = 0 };
             head.Controls.Add(fields);
             head.Controls.Add(side);
 
-            var body = new TextBox { Name = "Body", Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true, ReadOnly = !compose, Text = mail.Body };
+            var body = new TextBox { Name = "Body", TabIndex = 1, Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true, ReadOnly = !compose, Text = mail.Body };
             if (compose) body.TextChanged += (s, e) => mail.Body = body.Text;
-            var attachments = new ListBox { Name = "Attachments", Dock = DockStyle.Bottom, Height = 60 };
+            var attachments = new ListBox { Name = "Attachments", TabIndex = 2, Dock = DockStyle.Bottom, Height = 60 };
             Action fill = () =>
             {
                 attachments.Items.Clear();
@@ -344,8 +345,9 @@ namespace OutlookHost
             Ribbon.AddModules(explorer.Addins, kind, inspector);
             var send = new Button { Text = "Send" };
             send.Click += (s, e) => { Ribbon.Clicking(); mail.Send(); };
-            Controls.Add(new MailPanel(mail, compose, compose ? new[] { send } : new Button[0]));
+            Controls.Add(new MailPanel(mail, compose, compose ? new[] { send } : new Button[0]) { TabIndex = 0 });
             Controls.Add(Ribbon);
+            Ribbon.TabIndex = 1;
             Activated += (s, e) => app.LastActiveInspector = inspector;
             LocationChanged += (s, e) => inspector.Bounds = Bounds;
             SizeChanged += (s, e) => inspector.Bounds = Bounds;
