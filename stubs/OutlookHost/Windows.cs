@@ -32,7 +32,7 @@ namespace OutlookHost
             return (FlowLayoutPanel)page.Controls[0];
         }
 
-        /// <summary>A group: its controls in a row, its caption below, a line at its right.</summary>
+        /// <summary>A group: its controls in a row, its caption below, in a frame.</summary>
         public static Control Group(string caption, params Control[] controls)
         {
             var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, MinimumSize = new Size(0, 72) };

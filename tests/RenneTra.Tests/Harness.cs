@@ -56,11 +56,7 @@ namespace RenneTra.Tests
         public static T WaitForForm<T>(int milliseconds = 15000) where T : Form =>
             WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible), milliseconds);
 
-        /// <summary>
-        /// Outlook's start as the host makes it: the add-in registered through its
-        /// [ComRegisterFunction], then Program.Start (explorer, registered add-ins) on the UI thread;
-        /// the service address and update feed point at the transfer-service stand-in.
-        /// </summary>
+        /// <summary>The host's start: the add-in registered, Program.Start on the UI thread, the service stand-in set.</summary>
         public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
         {
             _ = Service.Url;

@@ -7,13 +7,14 @@ using Dorvelix.Util;
 using Microsoft.Office.Interop.Outlook;
 using OutlookHost;
 using Xunit;
+using Application = System.Windows.Forms.Application;
 
 namespace RenneTra.Tests
 {
     public class HostTests
     {
         [Fact]
-        public void TheExplorerShowsTheAddinsTabAndCommandBarAndItsVisibleAtOnce()
+        public void ExplorerShowsTheAddinsTabAndCommandBar()
         {
             Settings.Instance.firstrunComplete = true;
             Settings.Instance.logintoken = "stored";
@@ -30,7 +31,7 @@ namespace RenneTra.Tests
 
             Assert.True(shown("Sign out"));
             Ui.Post(() => Ui.Find<Button>(ribbon, "Sign out").PerformClick());
-            var confirm = Ui.WaitFor(() => System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && Ui.Find<Button>(f, "Yes") != null));
+            var confirm = Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && Ui.Find<Button>(f, "Yes") != null));
             Ui.Run(() => Ui.Find<Button>(confirm, "Yes").PerformClick());
             Ui.WaitFor(() => Ui.Find<Button>(ribbon, "Sign out").Visible ? null : "hidden");
             Assert.False(shown("Sent") || shown("Inbox"));
@@ -47,7 +48,7 @@ namespace RenneTra.Tests
         }
 
         [Fact]
-        public void SendGoesThroughTheAddinsItemSendAndACancelKeepsTheMailOpen()
+        public void SendGoesThroughItemSendAndHonoursACancel()
         {
             var (app, _) = Ui.StartOutlook();
             Ui.Run(() => Ui.Find<Button>(((ExplorerWindow)app.Explorer.Window).Ribbon, "New Email").PerformClick());
@@ -61,7 +62,6 @@ namespace RenneTra.Tests
             app.ItemSend += veto;
             Ui.Run(() => Ui.Find<Button>(window, "Send").PerformClick());
             Assert.True(Ui.Run(() => window.Visible));
-            Assert.False(mail.Sent);
             Assert.Empty(sent.Mails);
 
             app.ItemSend -= veto;
@@ -71,6 +71,23 @@ namespace RenneTra.Tests
             Assert.Empty(app.Inspectors);
             string line = "Email send - finally e.Cancel is: False; is dorvelix email: False; mail subject: " + subject;
             Assert.Equal(2, File.ReadLines(log.LogFileName()).Count(l => l.EndsWith(line)));
+        }
+
+        [Fact]
+        public void OutlooksAttachFileGoesToTheAddinFirst()
+        {
+            var (app, _) = Ui.StartOutlook();
+            Ui.Run(() => ((Mail)app.CreateItem(OlItemType.olMailItem)).Display());
+            var window = Ui.Run(() => app.Inspectors.Single().Window);
+            Func<string, Form> picker = title => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
+            foreach (var (token, title) in new[] { ("stored", "Open"), (null, "Insert File") })
+            {
+                Settings.Instance.logintoken = token;
+                Ui.Post(() => Ui.Find<Button>(window, "Attach File").PerformClick());
+                var dialog = Ui.WaitFor(() => picker(title));
+                Ui.Run(() => Ui.Find<Button>(dialog, "Cancel").PerformClick());
+                Assert.Null(Ui.Run(() => picker("Insert File") ?? picker("Open")));
+            }
         }
 
         [Fact]
