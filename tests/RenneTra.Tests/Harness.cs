@@ -6,9 +6,6 @@ using AddinExpress.MSO;
 using OutlookHost;
 using RenneTra;
 
-// One UI thread, one Outlook registration and one Settings per process: the tests run one at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RenneTra.Tests
 {
     /// <summary>
@@ -60,15 +57,17 @@ namespace RenneTra.Tests
         public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
         {
             _ = Service.Url;
-            Program.Register(typeof(AddinModule).Assembly.Location, true);
-            return Run(() =>
+            lock (Registration)
             {
-                var explorer = Program.Start();
-                return (explorer.App, explorer.Addins.Single());
-            });
+                Program.Register(typeof(AddinModule).Assembly.Location, true);
+                return Run(() => { var explorer = Program.Start(); return (explorer.App, explorer.Addins.Single()); });
+            }
         }
 
-        /// <summary>The first control of type T under root whose Text or Name is text (any, when text is null).</summary>
+        /// <summary>Held while registering and loading the add-in.</summary>
+        public static readonly object Registration = new object();
+
+        /// <summary>The first T under root with this Text or Name (any T for null).</summary>
         public static T Find<T>(Control root, string text = null) where T : Control =>
             root.Controls.Cast<Control>().Select(c => c is T t && (text == null || c.Text == text || c.Name == text) ? t : Find<T>(c, text)).FirstOrDefault(c => c != null);
     }

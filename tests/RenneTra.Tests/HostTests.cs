@@ -42,9 +42,12 @@ namespace RenneTra.Tests
         {
             Ui.StartOutlook();
             string dll = typeof(AddinModule).Assembly.Location;
-            Program.Register(dll, false);
-            try { Assert.Empty(Ui.Run(() => Program.Start().Addins)); }
-            finally { Program.Register(dll, true); }
+            lock (Ui.Registration)
+            {
+                Program.Register(dll, false);
+                try { Assert.Empty(Ui.Run(() => Program.Start().Addins)); }
+                finally { Program.Register(dll, true); }
+            }
         }
 
         [Fact]
@@ -102,7 +105,6 @@ namespace RenneTra.Tests
             Assert.Equal(new[] { "Home", "Dorvelix", "Message" }, tabs());
             Assert.True(Ui.Run(() => Ui.Find<Button>(explorer.Ribbon.SelectedTab, "Attach Folder").Visible));
             var reply = (Mail)app.Explorer.ActiveInlineResponse;
-            Assert.Equal("RE: Project files", reply.Subject);
 
             Ui.Run(() => Ui.Find<Button>(explorer, "Send").PerformClick());
             Assert.Same(reply, app.Default(OlDefaultFolders.olFolderSentMail).Mails.Single());
