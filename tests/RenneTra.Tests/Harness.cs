@@ -6,6 +6,9 @@ using AddinExpress.MSO;
 using OutlookHost;
 using RenneTra;
 
+// One UI thread, one add-in registration and one Settings per process: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenneTra.Tests
 {
     /// <summary>
@@ -57,15 +60,9 @@ namespace RenneTra.Tests
         public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
         {
             _ = Service.Url;
-            lock (Registration)
-            {
-                Program.Register(typeof(AddinModule).Assembly.Location, true);
-                return Run(() => { var explorer = Program.Start(); return (explorer.App, explorer.Addins.Single()); });
-            }
+            Program.Register(typeof(AddinModule).Assembly.Location, true);
+            return Run(() => { var explorer = Program.Start(); return (explorer.App, explorer.Addins.Single()); });
         }
-
-        /// <summary>Held while registering and loading the add-in.</summary>
-        public static readonly object Registration = new object();
 
         /// <summary>The first T under root with this Text or Name (any T for null).</summary>
         public static T Find<T>(Control root, string text = null) where T : Control =>

@@ -42,12 +42,9 @@ namespace RenneTra.Tests
         {
             Ui.StartOutlook();
             string dll = typeof(AddinModule).Assembly.Location;
-            lock (Ui.Registration)
-            {
-                Program.Register(dll, false);
-                try { Assert.Empty(Ui.Run(() => Program.Start().Addins)); }
-                finally { Program.Register(dll, true); }
-            }
+            Program.Register(dll, false);
+            try { Assert.Empty(Ui.Run(() => Program.Start().Addins)); }
+            finally { Program.Register(dll, true); }
         }
 
         [Fact]
