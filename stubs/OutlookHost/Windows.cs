@@ -239,7 +239,8 @@ namespace OutlookHost
         {
             Addins.AddRange(modules);
             Ribbon.AddModules(Addins, ADXRibbons.msrOutlookExplorer, App.Explorer);
-            Controls.Add(Ribbon.CommandBars(Addins));
+            var bars = Ribbon.CommandBars(Addins);
+            if (bars.Items.Count > 0) Controls.Add(bars);
             Ribbon.SendToBack();
         }
 
