@@ -6,6 +6,9 @@ using AddinExpress.MSO;
 using OutlookHost;
 using RenneTra;
 
+// One UI thread, one add-in registration and one Settings per process: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenneTra.Tests
 {
     /// <summary>
@@ -53,16 +56,16 @@ namespace RenneTra.Tests
         public static T WaitForForm<T>(int milliseconds = 15000) where T : Form =>
             WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible), milliseconds);
 
-        /// <summary>Outlook's start: registers the add-in and loads it into a new in-memory Outlook.</summary>
+        /// <summary>The host's start: the add-in registered, Program.Start on the UI thread, the service stand-in set.</summary>
         public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
         {
-            AddinModule.AddinRegister(typeof(AddinModule));
-            return Run(() =>
-            {
-                var app = new OutlookApplication();
-                var module = ADXAddinModule.LoadRegistered(app).Single();
-                return (app, module);
-            });
+            _ = Service.Url;
+            Program.Register(typeof(AddinModule).Assembly.Location, true);
+            return Run(() => { var explorer = Program.Start(); return (explorer.App, explorer.Addins.Single()); });
         }
+
+        /// <summary>The first T under root with this Text or Name (any T for null).</summary>
+        public static T Find<T>(Control root, string text = null) where T : Control =>
+            root.Controls.Cast<Control>().Select(c => c is T t && (text == null || c.Text == text || c.Name == text) ? t : Find<T>(c, text)).FirstOrDefault(c => c != null);
     }
 }
