@@ -232,7 +232,7 @@ namespace RenneTra.Tests
             var sent = Ui.WaitFor(() => Sent.Count == 2 ? Sent : null);
 
             Assert.True(progressShown);
-            Assert.Empty(Ui.Run(() => Application.OpenForms.OfType<ProgressDialog>().ToList()));
+            Assert.False(Ui.Run(() => Application.OpenForms.OfType<ProgressDialog>().Any(f => f.Visible)));
             var transfer = LastTransfer;
             Assert.Equal("report.pdf:4321", transfer.files.Select(f => f.name + ":" + f.size).Single());
             foreach (var r in transfer.recipients)
@@ -286,7 +286,7 @@ namespace RenneTra.Tests
         }
 
         [Fact]
-        public void DuplicateNamesAndARefusedUploadLeaveTheMailUnsent()
+        public void DuplicatesAndARefusedUploadLeaveTheMailUnsent()
         {
             int transfers = Transfers;
             var twins = Compose("ann@example.org", TempFile("plan.txt", 5, "1"), TempFile("plan.txt", 6, "2"));
@@ -331,7 +331,7 @@ namespace RenneTra.Tests
             foreach (var yes in new[] { true, false })
             {
                 var mail = Compose("ann@example.org", TempFile("x.txt", 5));
-                mail.PropertyList.List.Add(null); // Outlook failing to read the mail's properties
+                mail.PropertyList.List.Add(null); // Outlook failing to read its properties
                 var done = Send(mail);
                 var question = Click<QuestionDlg>(q => yes ? q.yesButton : q.noButton);
                 Assert.Equal(Resources.ErrorSettingUpEmailContinue, question.messageLabel.Text);

@@ -120,7 +120,19 @@ namespace Dorvelix.Dialogs
             detailLabel = Add(new Label(), 12, 72, 376);
         }
 
-        public void CloseMe() => OnUi(Close);
+        /// <summary>
+        /// Closes the dialog. While another window is modal the dialog is disabled and Close does
+        /// nothing, so it hides at once and closes when the modal window gives it back.
+        /// </summary>
+        public void CloseMe() => OnUi(() =>
+        {
+            if (Enabled) Close();
+            else
+            {
+                Hide();
+                EnabledChanged += (s, e) => Close();
+            }
+        });
 
         public void Updateprogress(long bytesUploaded, long bytesTotal, long bytesPerSec) => OnUi(() =>
         {
