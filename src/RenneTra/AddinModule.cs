@@ -646,7 +646,7 @@ namespace RenneTra
                 if (IsAdministrator())
                 {
                     WebClient downloader = new WebClient();
-                    string url = "https://www.updates.example/link.ashx?id=1066";
+                    string url = Environment.GetEnvironmentVariable("DORVELIX_UPDATE_URL") ?? "https://www.updates.example/link.ashx?id=1066";
                     downloader.OpenReadCompleted += CheckForUpdate_Completed;
                     downloader.OpenReadAsync(new Uri(url));
                 }

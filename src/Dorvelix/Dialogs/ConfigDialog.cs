@@ -1,9 +1,161 @@
+using System;
+using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Dorvelix.Conf;
+using Dorvelix.Util;
+using RenneTra.Util;
 
 namespace Dorvelix.Dialogs
 {
-    public class ConfigDialog : Form { public ConfigDialog(Settings settings) { } }
-    public class UpdateDlg : Form { public UpdateDlg(Settings settings) { } }
-    public class HowToDlg : Form { public HowToDlg() { } }
+    /// <summary>
+    /// Sign-in and the user's own choices that the send path reads. Save stores them; Cancel
+    /// keeps the old ones (a sign-in made meanwhile stays).
+    /// </summary>
+    public class ConfigDialog : Form
+    {
+        internal Label accountLabel;
+        internal Button signInButton, saveButton, cancelButton;
+        internal NumericUpDown daysUpDown, limitUpDown, numberOfFilesUpDown;
+        internal CheckBox notifyCheckBox, confirmationCheckBox, promptCheckBox, trackingCheckBox, showAllRecipientsCheckBox, limitFilesCheckBox;
+        internal ComboBox summaryModeComboBox;
+        internal TextBox customSummaryTextBox;
+        private readonly Settings settings;
+        private int y = 12;
+        // The summary modes offered, in the order of summaryModeComboBox; Unset shows as the full list, as it sends.
+        private static readonly SummaryMode[] modes = { SummaryMode.FullFileList, SummaryMode.NoSummary, SummaryMode.Custom };
+
+        public ConfigDialog(Settings settings)
+        {
+            this.settings = settings;
+            DialogLayout.Setup(this, "Configure Dorvelix Outlook Add-in", 560, 500);
+            accountLabel = Add(new Label(), 12, 400);
+            signInButton = Add(new Button { Text = "Sign in" }, 440, 100);
+            signInButton.Click += (s, e) => SignIn();
+            Row(40);
+            Add(new Label { Text = "Days the files stay available:" }, 12, 260);
+            daysUpDown = Add(Number(1, 3650, settings.daysAvailable), 280, 70);
+            Row();
+            notifyCheckBox = Check("Notify me when the files are downloaded", settings.notifyOnDownload);
+            confirmationCheckBox = Check("Send me a confirmation when the transfer is sent", settings.sendConfirmation);
+            Add(new Label { Text = "Send attachments through Dorvelix above (MB):" }, 12, 260);
+            limitUpDown = Add(Number(0, 100000, settings.dorvelixLimit), 280, 70);
+            Row();
+            promptCheckBox = Check("Ask for the e-mail settings on each send", settings.promptForEmailSettings);
+            trackingCheckBox = Check("Send one e-mail per recipient (tracking)", settings.tracking);
+            showAllRecipientsCheckBox = Check("Show all recipients in the e-mail", settings.showAllRecipients);
+            Row(8);
+            Add(new Label { Text = "Summary in the e-mail:" }, 12, 160);
+            summaryModeComboBox = Add(new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 180, 170);
+            summaryModeComboBox.Items.AddRange(new object[] { "Full file list", "No summary", "Custom text" });
+            summaryModeComboBox.SelectedIndex = Math.Max(0, Array.IndexOf(modes, settings.summaryMode));
+            Row(32);
+            limitFilesCheckBox = Add(new CheckBox { Text = "List at most this many files:", Checked = settings.numberOfFiles != null }, 12, 260);
+            numberOfFilesUpDown = Add(Number(0, 1000, settings.numberOfFiles ?? 10), 280, 70);
+            Row(32);
+            customSummaryTextBox = Add(new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 110 }, 12, 380);
+            customSummaryTextBox.Lines = (settings.customSummary ?? "").Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
+            Add(new Label { Text = "Placeholders:\n[FILECOUNT]\n[DAYSAVAILABLE]\n[TOTALSIZE]\n[FILELIST]\n[DOWNLOADBUTTON]\n[DOWNLOADLINK]", Height = 110 }, 400, 150);
+            summaryModeComboBox.SelectedIndexChanged += (s, e) => Follow();
+            limitFilesCheckBox.CheckedChanged += (s, e) => Follow();
+            saveButton = DialogLayout.Button(this, "Save", DialogResult.OK, 340, 460);
+            cancelButton = DialogLayout.Button(this, "Cancel", DialogResult.Cancel, 450, 460);
+            saveButton.Click += (s, e) => Save();
+            ShowAccount();
+            Follow();
+        }
+
+        private T Add<T>(T control, int x, int width) where T : Control
+        {
+            control.Location = new Point(x, y);
+            control.Width = width;
+            Controls.Add(control);
+            return control;
+        }
+
+        private void Row(int height = 28) => y += height;
+
+        private CheckBox Check(string text, bool value)
+        {
+            var box = Add(new CheckBox { Text = text, Checked = value }, 12, 520);
+            Row();
+            return box;
+        }
+
+        private static NumericUpDown Number(int min, int max, int value) =>
+            new NumericUpDown { Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)) };
+
+        private void Follow()
+        {
+            bool summary = modes[summaryModeComboBox.SelectedIndex] != SummaryMode.NoSummary;
+            limitFilesCheckBox.Enabled = summary;
+            numberOfFilesUpDown.Enabled = summary && limitFilesCheckBox.Checked;
+            customSummaryTextBox.Enabled = modes[summaryModeComboBox.SelectedIndex] == SummaryMode.Custom;
+        }
+
+        private void ShowAccount()
+        {
+            bool signedIn = settings.CredentialsStored();
+            accountLabel.Text = signedIn ? "Signed in to Dorvelix." : "Not signed in: sign in to send large files through Dorvelix.";
+            signInButton.Enabled = !signedIn;
+        }
+
+        private void SignIn()
+        {
+            try
+            {
+                new CredentialsInspector().RequireValidCredentials(settings, this);
+            }
+            catch (Exception ex)
+            {
+                log.Write(ex);
+            }
+            ShowAccount();
+        }
+
+        private void Save()
+        {
+            settings.daysAvailable = (int)daysUpDown.Value;
+            settings.notifyOnDownload = notifyCheckBox.Checked;
+            settings.sendConfirmation = confirmationCheckBox.Checked;
+            settings.dorvelixLimit = (int)limitUpDown.Value;
+            settings.promptForEmailSettings = promptCheckBox.Checked;
+            settings.tracking = trackingCheckBox.Checked;
+            settings.showAllRecipients = showAllRecipientsCheckBox.Checked;
+            settings.summaryMode = modes[summaryModeComboBox.SelectedIndex];
+            settings.numberOfFiles = limitFilesCheckBox.Checked ? (int?)numberOfFilesUpDown.Value : null;
+            settings.customSummary = string.Join(Environment.NewLine, customSummaryTextBox.Lines);
+            settings.SaveSettings();
+            log.WriteLine("Settings saved");
+        }
+    }
+
+    /// <summary>What the add-in's small dialogs share: a fixed, centred dialog and its buttons.</summary>
+    internal static class DialogLayout
+    {
+        internal static void Setup(Form form, string title, int width, int height)
+        {
+            form.Text = title;
+            form.ClientSize = new Size(width, height);
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = form.MinimizeBox = false;
+            form.StartPosition = FormStartPosition.CenterScreen;
+        }
+
+        internal static Button Button(Form form, string text, DialogResult result, int x, int y)
+        {
+            var button = new Button { Text = text, DialogResult = result, Location = new Point(x, y), Width = 100 };
+            form.Controls.Add(button);
+            if (result == DialogResult.Cancel) form.CancelButton = button;
+            else if (form.AcceptButton == null) form.AcceptButton = button;
+            return button;
+        }
+
+        internal static Label Text(Form form, string text, int width, int height)
+        {
+            var label = new Label { Text = text, Location = new Point(12, 12), Size = new Size(width - 24, height) };
+            form.Controls.Add(label);
+            return label;
+        }
+    }
 }

@@ -1,0 +1,27 @@
+using System;
+using System.Windows.Forms;
+using Dorvelix.Conf;
+using RenneTra.Util;
+
+namespace Dorvelix.Dialogs
+{
+    /// <summary>Tells that a newer version is out and offers its download page; records today so the user is asked again only after 14 days.</summary>
+    public class UpdateDlg : Form
+    {
+        internal Button downloadButton, laterButton;
+
+        public UpdateDlg(Settings settings)
+        {
+            DialogLayout.Setup(this, "Dorvelix Outlook Add-in update", 420, 140);
+            DialogLayout.Text(this, "A newer version of the Dorvelix Outlook Add-in is out. Download it from the Dorvelix web site and install it while Outlook is closed.", 420, 70);
+            downloadButton = DialogLayout.Button(this, "Download", DialogResult.OK, 200, 100);
+            laterButton = DialogLayout.Button(this, "Later", DialogResult.Cancel, 308, 100);
+            downloadButton.Click += (s, e) => WebUtil.OpenUrl("/download");
+            Load += (s, e) =>
+            {
+                settings.updateDate = DateTime.Today;
+                settings.SaveSettings();
+            };
+        }
+    }
+}
