@@ -28,7 +28,7 @@ namespace Dorvelix.Dialogs
         public ConfigDialog(Settings settings)
         {
             this.settings = settings;
-            DialogLayout.Setup(this, "Configure Dorvelix Outlook Add-in", 560, 500);
+            DialogLayout.Setup(this, "Configure Dorvelix Outlook Add-in", 560, 510);
             accountLabel = Add(new Label(), 12, 400);
             signInButton = Add(new Button { Text = "Sign in" }, 440, 100);
             signInButton.Click += (s, e) => SignIn();
@@ -38,7 +38,7 @@ namespace Dorvelix.Dialogs
             Row();
             notifyCheckBox = Check("Notify me when the files are downloaded", settings.notifyOnDownload);
             confirmationCheckBox = Check("Send me a confirmation when the transfer is sent", settings.sendConfirmation);
-            Add(new Label { Text = "Send attachments through Dorvelix above (MB):" }, 12, 260);
+            Add(new Label { Text = "Send through Dorvelix above (MB):" }, 12, 260);
             limitUpDown = Add(Number(0, 100000, settings.dorvelixLimit), 280, 70);
             Row();
             promptCheckBox = Check("Ask for the e-mail settings on each send", settings.promptForEmailSettings);
@@ -53,13 +53,15 @@ namespace Dorvelix.Dialogs
             limitFilesCheckBox = Add(new CheckBox { Text = "List at most this many files:", Checked = settings.numberOfFiles != null }, 12, 260);
             numberOfFilesUpDown = Add(Number(0, 1000, settings.numberOfFiles ?? 10), 280, 70);
             Row(32);
+            Add(new Label { Text = "Custom summary text:" }, 12, 380);
+            Row(22);
             customSummaryTextBox = Add(new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 110 }, 12, 380);
             customSummaryTextBox.Lines = (settings.customSummary ?? "").Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
             Add(new Label { Text = "Placeholders:\n[FILECOUNT]\n[DAYSAVAILABLE]\n[TOTALSIZE]\n[FILELIST]\n[DOWNLOADBUTTON]\n[DOWNLOADLINK]", Height = 110 }, 400, 150);
             summaryModeComboBox.SelectedIndexChanged += (s, e) => Follow();
             limitFilesCheckBox.CheckedChanged += (s, e) => Follow();
-            saveButton = DialogLayout.Button(this, "Save", DialogResult.OK, 340, 460);
-            cancelButton = DialogLayout.Button(this, "Cancel", DialogResult.Cancel, 450, 460);
+            saveButton = DialogLayout.Button(this, "Save", DialogResult.OK, 340, 472);
+            cancelButton = DialogLayout.Button(this, "Cancel", DialogResult.Cancel, 450, 472);
             saveButton.Click += (s, e) => Save();
             ShowAccount();
             Follow();

@@ -12,10 +12,10 @@ namespace Dorvelix.Dialogs
 
         public UpdateDlg(Settings settings)
         {
-            DialogLayout.Setup(this, "Dorvelix Outlook Add-in update", 420, 140);
-            DialogLayout.Text(this, "A newer version of the Dorvelix Outlook Add-in is out. Download it from the Dorvelix web site and install it while Outlook is closed.", 420, 70);
-            downloadButton = DialogLayout.Button(this, "Download", DialogResult.OK, 200, 100);
-            laterButton = DialogLayout.Button(this, "Later", DialogResult.Cancel, 308, 100);
+            DialogLayout.Setup(this, "Dorvelix Outlook Add-in update", 420, 110);
+            DialogLayout.Text(this, "A newer version of the Dorvelix Outlook Add-in is out. Download it from the Dorvelix web site and install it while Outlook is closed.", 420, 50);
+            downloadButton = DialogLayout.Button(this, "Download", DialogResult.OK, 200, 72);
+            laterButton = DialogLayout.Button(this, "Later", DialogResult.Cancel, 308, 72);
             downloadButton.Click += (s, e) => WebUtil.OpenUrl("/download");
             Load += (s, e) =>
             {
