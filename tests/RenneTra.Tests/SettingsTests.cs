@@ -13,9 +13,6 @@ using Dorvelix.Util;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// One UI thread, Settings.Instance and environment per process: tests take turns.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RenneTra.Tests
 {
     static class Env
