@@ -675,7 +675,7 @@ namespace RenneTra
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                 // Turns off external entity and DTD resolution while parsing the downloaded XML.
                 doc.XmlResolver = null;
-                doc.Load(e.Result);
+                using (var result = e.Result) doc.Load(result);
                 // If the node is missing this throws, and the catch drops the update check.
                 String newestVersion = doc.SelectSingleNode("/Settings/root/newestversion/text()").Value;
                 Version newVersion = new Version(Properties.Resources.Version);
