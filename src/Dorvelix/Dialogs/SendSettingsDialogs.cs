@@ -121,17 +121,13 @@ namespace Dorvelix.Dialogs
         }
 
         /// <summary>
-        /// Closes the dialog. While another window is modal the dialog is disabled and Close does
-        /// nothing, so it hides at once and closes when the modal window gives it back.
+        /// Closes the dialog. While another window is modal the dialog is disabled and Mono ignores
+        /// Close, so it is enabled first.
         /// </summary>
         public void CloseMe() => OnUi(() =>
         {
-            if (Enabled) Close();
-            else
-            {
-                Hide();
-                EnabledChanged += (s, e) => Close();
-            }
+            Enabled = true;
+            Close();
         });
 
         public void Updateprogress(long bytesUploaded, long bytesTotal, long bytesPerSec) => OnUi(() =>
