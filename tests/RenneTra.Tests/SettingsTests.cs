@@ -35,15 +35,7 @@ namespace RenneTra.Tests
         }
 
         public static T Open<T>() where T : Form => Ui.Run(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible));
-        public static ADXAddinModule Start() { Serve(); return Ui.StartOutlook().module; }
-
-        // The update check never closes the feed's response, which under Mono keeps its connection:
-        // with the default limit of 2 the third start blocks every request to the service.
-        public static void Serve()
-        {
-            ServicePointManager.DefaultConnectionLimit = 1000;
-            ServicePointManager.FindServicePoint(new Uri(Service.Url)).ConnectionLimit = 1000;
-        }
+        public static ADXAddinModule Start() => Ui.StartOutlook().module;
 
         public static void Click(this ADXAddinModule m, string caption, bool commandBar = false)
         {

@@ -18,7 +18,6 @@ namespace RenneTra.Tests
             const string office = @"Software\Microsoft\Office\";
             using (var key = Registry.CurrentUser.CreateSubKey(office + @"16.0\Outlook\Preferences")) key.SetValue("MaximumAttachmentSize", 20480, RegistryValueKind.DWord);
             Registry.CurrentUser.CreateSubKey(office + @"14.0\Outlook\Preferences").Dispose();
-            Env.Serve();
             var watch = Stopwatch.StartNew();
             var (app, module) = Ui.StartOutlook();
 
