@@ -203,7 +203,7 @@ namespace RenneTra.Tests
         {
             var s = Env.Fresh(false);
             Assert.Equal((false, 7, 10, SummaryMode.Unset, false), (s.firstrunComplete, s.daysAvailable, s.dorvelixLimit, s.summaryMode, s.CredentialsStored()));
-            (s.logintoken, s.updateDate, s.numberOfFiles, s.summaryMode, s.notifyOnDownload, s.customSummary) = ("tok", new DateTime(2026, 1, 2), 0, SummaryMode.NoSummary, false, "a" + Environment.NewLine + "b");
+            (s.logintoken, s.updateDate, s.numberOfFiles, s.summaryMode, s.notifyOnDownload, s.customSummary) = ("tok", new DateTime(2026, 1, 2), 0, SummaryMode.NoSummary, false, "a\r\nb");
             s.SaveSettings();
             Env.Reset();
             var r = Settings.Instance;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using System.Xml.Serialization;
 using Dorvelix.Util;
 
@@ -75,8 +76,9 @@ namespace Dorvelix.Conf
         public void SaveSettings()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFileName()));
-            using (var stream = File.Create(SettingsFileName()))
-                new XmlSerializer(typeof(Settings)).Serialize(stream, this);
+            // Line breaks are written as entities so the custom summary reads back with them as typed.
+            using (var writer = XmlWriter.Create(SettingsFileName(), new XmlWriterSettings { Indent = true, NewLineHandling = NewLineHandling.Entitize }))
+                new XmlSerializer(typeof(Settings)).Serialize(writer, this);
         }
 
         public bool CredentialsStored()
