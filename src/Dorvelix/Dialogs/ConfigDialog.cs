@@ -28,7 +28,11 @@ namespace Dorvelix.Dialogs
         public ConfigDialog(Settings settings)
         {
             this.settings = settings;
-            DialogLayout.Setup(this, "Configure Dorvelix Outlook Add-in", 560, 510);
+            Text = "Configure Dorvelix Outlook Add-in";
+            ClientSize = new Size(560, 510);
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = MinimizeBox = false;
+            StartPosition = FormStartPosition.CenterScreen;
             accountLabel = Add(new Label(), 12, 400);
             signInButton = Add(new Button { Text = "Sign in" }, 440, 100);
             signInButton.Click += (s, e) => SignIn();
@@ -60,8 +64,9 @@ namespace Dorvelix.Dialogs
             Add(new Label { Text = "Placeholders:\n[FILECOUNT]\n[DAYSAVAILABLE]\n[TOTALSIZE]\n[FILELIST]\n[DOWNLOADBUTTON]\n[DOWNLOADLINK]", Height = 110 }, 400, 150);
             summaryModeComboBox.SelectedIndexChanged += (s, e) => Follow();
             limitFilesCheckBox.CheckedChanged += (s, e) => Follow();
-            saveButton = DialogLayout.Button(this, "Save", DialogResult.OK, 340, 472);
-            cancelButton = DialogLayout.Button(this, "Cancel", DialogResult.Cancel, 450, 472);
+            y = 472;
+            AcceptButton = saveButton = Add(new Button { Text = "Save", DialogResult = DialogResult.OK }, 340, 100);
+            CancelButton = cancelButton = Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel }, 450, 100);
             saveButton.Click += (s, e) => Save();
             ShowAccount();
             Follow();
@@ -129,35 +134,6 @@ namespace Dorvelix.Dialogs
             settings.customSummary = string.Join(Environment.NewLine, customSummaryTextBox.Lines);
             settings.SaveSettings();
             log.WriteLine("Settings saved");
-        }
-    }
-
-    /// <summary>What the add-in's small dialogs share: a fixed, centred dialog and its buttons.</summary>
-    internal static class DialogLayout
-    {
-        internal static void Setup(Form form, string title, int width, int height)
-        {
-            form.Text = title;
-            form.ClientSize = new Size(width, height);
-            form.FormBorderStyle = FormBorderStyle.FixedDialog;
-            form.MaximizeBox = form.MinimizeBox = false;
-            form.StartPosition = FormStartPosition.CenterScreen;
-        }
-
-        internal static Button Button(Form form, string text, DialogResult result, int x, int y)
-        {
-            var button = new Button { Text = text, DialogResult = result, Location = new Point(x, y), Width = 100 };
-            form.Controls.Add(button);
-            if (result == DialogResult.Cancel) form.CancelButton = button;
-            else if (form.AcceptButton == null) form.AcceptButton = button;
-            return button;
-        }
-
-        internal static Label Text(Form form, string text, int width, int height)
-        {
-            var label = new Label { Text = text, Location = new Point(12, 12), Size = new Size(width - 24, height) };
-            form.Controls.Add(label);
-            return label;
         }
     }
 }
