@@ -56,10 +56,19 @@ namespace RenneTra.Tests
         public static T WaitForForm<T>(int milliseconds = 15000) where T : Form =>
             WaitFor(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible), milliseconds);
 
-        /// <summary>The host's start: the add-in registered, Program.Start on the UI thread, the service stand-in set.</summary>
-        public static (OutlookApplication app, ADXAddinModule module) StartOutlook()
+        /// <summary>
+        /// The host's start: the add-in registered, Program.Start on the UI thread, the service
+        /// stand-in set. Unless firstRun, as a user who has started before, so no welcome dialog
+        /// opens later in another test.
+        /// </summary>
+        public static (OutlookApplication app, ADXAddinModule module) StartOutlook(bool firstRun = false)
         {
             _ = Service.Url;
+            if (!firstRun && !Dorvelix.Conf.Settings.Instance.firstrunComplete)
+            {
+                Dorvelix.Conf.Settings.Instance.firstrunComplete = true;
+                Dorvelix.Conf.Settings.Instance.SaveSettings();
+            }
             Program.Register(typeof(AddinModule).Assembly.Location, true);
             return Run(() => { var explorer = Program.Start(); return (explorer.App, explorer.Addins.Single()); });
         }

@@ -19,7 +19,7 @@ namespace RenneTra.Tests
             using (var key = Registry.CurrentUser.CreateSubKey(office + @"16.0\Outlook\Preferences")) key.SetValue("MaximumAttachmentSize", 20480, RegistryValueKind.DWord);
             Registry.CurrentUser.CreateSubKey(office + @"14.0\Outlook\Preferences").Dispose();
             var watch = Stopwatch.StartNew();
-            var (app, module) = Ui.StartOutlook();
+            var (app, module) = Ui.StartOutlook(firstRun: true);
 
             Assert.IsType<AddinModule>(module);
             Assert.Same(app, ((AddinModule)module).OutlookApp);
