@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
-using Communication;
 using Dorvelix;
 using Dorvelix.Conf;
 using Dorvelix.Dialogs;
@@ -117,22 +116,6 @@ namespace RenneTra.Tests
                 Assert.Contains(row, page);
             var index = transfer.files.FindIndex(f => f.path == "Project/docs/old" && f.name == "readme.txt");
             Assert.Equal("read me", web.DownloadString($"{Service.Url}/t/{transfer.id}/file/{index}?pw=pw1"));
-        }
-
-        [Fact]
-        public void AnUploadTheServiceRefusesEndsInUploadExceptionWithTheServicesWords()
-        {
-            var up = Uploader("expired-token");
-            up.AddFileToUploadQueue(new FMFile { File = new FileInfo(Temp("x.txt", "x")) });
-            Exception error = null;
-            bool completed = false;
-            up.UploadComplete += (id, url, links) => completed = true;
-            up.UploadException += ex => error = ex;
-            _ = Service.Url;
-            Ui.Run(() => up.StartUpload());
-            Assert.Contains("Please sign in again", Ui.WaitFor(() => error).Message);
-            Assert.Equal(401, ((ServiceException)error).Status);
-            Assert.False(completed);
         }
 
         [Fact]

@@ -41,8 +41,7 @@ namespace Communication
     /// <summary>A request the service refused, with the service's own words.</summary>
     public class ServiceException : Exception
     {
-        public int Status { get; }
-        public ServiceException(string message, int status) : base(message) { Status = status; }
+        public ServiceException(string message) : base(message) { }
     }
 
     /// <summary>
@@ -111,7 +110,7 @@ namespace Communication
                 string message = null;
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     try { message = (string)JObject.Parse(reader.ReadToEnd())["message"]; } catch (JsonException) { }
-                throw new ServiceException(message ?? $"The Dorvelix service answered {(int)response.StatusCode} {response.StatusDescription}.", (int)response.StatusCode);
+                throw new ServiceException(message ?? $"The Dorvelix service answered {(int)response.StatusCode} {response.StatusDescription}.");
             }
         }
     }
