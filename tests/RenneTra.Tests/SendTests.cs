@@ -351,9 +351,15 @@ namespace RenneTra.Tests
                 Assert.Same(outbox, Helper.GetDorveLixOutbox(app));
                 Assert.Same(app.Root.Children.Single(f => f.Name == "Dorvelix Outbox"), outbox);
                 ((Mail)outbox.Items.Add()).Save();
+                var blank = (Mail)outbox.Items.Add();
+                blank.UserProperties.Add("DorveLixStamp", OlUserPropertyType.olText);
+                blank.Save();
                 var stamped = (Mail)outbox.Items.Add();
                 stamped.UserProperties.Add("DorveLixStamp", OlUserPropertyType.olText).Value = "s-1";
                 stamped.Save();
+                var unreadable = (Mail)outbox.Items.Add();
+                unreadable.PropertyList.List.Add(null); // Outlook failing to read its properties
+                unreadable.Save();
                 Assert.Same(stamped, Helper.GetMailItemFromStamp(app, "s-1"));
                 Assert.Null(Helper.GetMailItemFromStamp(app, "s-2"));
                 Assert.True(Helper.IsItemInFolder(outbox, stamped));

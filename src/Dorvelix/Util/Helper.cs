@@ -79,9 +79,10 @@ namespace Dorvelix.Util
                 // The folder's Parent is searched so that the dedicated outbox is a sibling of the
                 // default Outbox in the same store.
                 inbox = (Outlook.MAPIFolder)folder_Inbox.Parent;
-                // This value is always overwritten by the loop or by the creation step, and the
-                // object is never released.
+                // This value is always overwritten by the loop or by the creation step, so the
+                // object is released at once.
                 SelectedFolder = ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderOutbox);
+                ComRelease(SelectedFolder);
 
                 try
                 {
@@ -119,6 +120,7 @@ namespace Dorvelix.Util
                 {
                     if (folder_Inbox != null) ComRelease(folder_Inbox);
                     if (inbox != null) ComRelease(inbox);
+                    if (ns != null) ComRelease(ns);
                 }
                 catch (System.Exception e)
                 {
@@ -167,6 +169,7 @@ namespace Dorvelix.Util
         {
             MAPIFolder SelectedFolder = Helper.GetDorveLixOutbox(outlookApp);
             MailItem item = null;
+            if (SelectedFolder == null) return null;
             
             // The count is read once before the loop, so items added or removed during the scan
             // are not reflected.
@@ -187,7 +190,7 @@ namespace Dorvelix.Util
                         UserProperty itemUserProp = itemUserProps.Find("DorveLixStamp", true);
                         if (itemUserProp != null)
                         {
-                            string itemPerviousURL = itemUserProp.Value.ToString();
+                            string itemPerviousURL = itemUserProp.Value?.ToString();
                             if (itemPerviousURL == stamp)
                             {
                                 log.WriteLine("Item with subject \"" + item.Subject + "\" found. Correct Stamp found: " + itemPerviousURL);
@@ -210,6 +213,9 @@ namespace Dorvelix.Util
             catch (System.Exception ex)
             {
                 log.Write(ex);
+                // The item that failed is no match.
+                ComRelease(item);
+                item = null;
             }
             finally
             {
@@ -227,12 +233,13 @@ namespace Dorvelix.Util
             {
                 MAPIFolder itemFolder = item.Parent as MAPIFolder;
 
-                // Folders are compared by display name only, so folders with the same name in
-                // different stores count as equal.
-                if (folder.Name == itemFolder.Name)
+                // Folders are compared by display name and store, so folders with the same name in
+                // different stores differ.
+                if (folder.Name == itemFolder.Name && folder.StoreID == itemFolder.StoreID)
                 {
                     retvalue = true;
                 }
+                ComRelease(itemFolder);
             }
             catch (System.Exception ex)
             {
@@ -353,8 +360,10 @@ namespace Dorvelix.Util
                                 prefKey.SetValue("MaximumAttachmentSize", "0", RegistryValueKind.DWord);
                             }
                         }
+                        prefKey.Close();
                     }
                 }
+                officeKey.Close();
             }
             catch (System.Exception ex)
             {
@@ -512,7 +521,8 @@ namespace Dorvelix.Util
                         // entry count (1), the padding word (0), the property count (1) and a
                         // pointer to coll, which is a single 16-byte SPropValue carrying the
                         // display name to resolve.
-                        IntPtr coll = Marshal.AllocHGlobal(16);
+                        IntPtr coll;
+                        MAPI.MAPIAllocateBuffer(16, out coll);
                         IntPtr rowset = Marshal.AllocHGlobal(16);
 
                         Marshal.WriteInt32(coll, (int)MAPI.PR_DISPLAY_NAME);
@@ -573,10 +583,10 @@ namespace Dorvelix.Util
                                                     IntPtr addrs = new IntPtr((int)(val2.Value >> 32));
                                                     for (int j = 0; j < count; j++)
                                                     {
-                                                        retVal = Marshal.PtrToStringAnsi(new IntPtr(Marshal.ReadInt32(new IntPtr(addrs.ToInt32() + 4 * j))));
-                                                        if (retVal.IndexOf("SMTP:") == 0)
+                                                        string proxy = Marshal.PtrToStringAnsi(new IntPtr(Marshal.ReadInt32(new IntPtr(addrs.ToInt32() + 4 * j))));
+                                                        if (proxy.IndexOf("SMTP:") == 0)
                                                         {
-                                                            retVal = retVal.Substring(5, retVal.Length - 5);
+                                                            retVal = proxy.Substring(5, proxy.Length - 5);
                                                             break;
                                                         }
                                                     }
@@ -602,9 +612,10 @@ namespace Dorvelix.Util
                         finally
                         {
                             // These buffers are freed whether or not ResolveName succeeded, so an
-                            // early failure does not leak the ADRLIST.
+                            // early failure does not leak the ADRLIST. The provider may have freed
+                            // coll and put a new property array in the row: the row's array is freed.
                             Marshal.FreeHGlobal(addrList);
-                            Marshal.FreeHGlobal(coll);
+                            MAPI.MAPIFreeBuffer(new IntPtr(Marshal.ReadInt32(new IntPtr(rowset.ToInt32() + 12))));
                             Marshal.FreeHGlobal(rowset);
                         }
                     }
@@ -780,6 +791,9 @@ namespace Dorvelix.Util
             /// </summary>
             [DllImport("MAPI32.DLL", EntryPoint = "HrGetOneProp@12", CharSet = CharSet.Ansi)]
             public static extern int HrGetOneProp(IntPtr pmp, uint ulPropTag, out IntPtr ppProp);
+
+            [DllImport("MAPI32.DLL", EntryPoint = "MAPIAllocateBuffer@8", CharSet = CharSet.Ansi)]
+            public static extern int MAPIAllocateBuffer(uint cbSize, out IntPtr lppBuffer);
 
             [DllImport("MAPI32.DLL", EntryPoint = "MAPIFreeBuffer@4", CharSet = CharSet.Ansi)]
             public static extern void MAPIFreeBuffer(IntPtr lpBuffer);
