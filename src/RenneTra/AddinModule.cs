@@ -544,8 +544,8 @@ namespace RenneTra
                 logMail.Subject = "Dorvelix Outlook Plugin Log";
                 logMail.To = "support@helpdesk.example";
                 logMail.BodyFormat = Outlook.OlBodyFormat.olFormatHTML;
-                // Body is assigned and then HTMLBody is set to the same string. This does not
-                // match the ItemSend body check, so that check may not catch this log mail.
+                // Body is assigned and then HTMLBody is set to the same string. Its first line is
+                // what the ItemSend body check looks for, so the log mail is not intercepted.
                 logMail.HTMLBody = logMail.Body = "Log file Attached to email.<br/><br/><b>Please explain your problem here:</b><br/><br/>";
                 mailattachments = logMail.Attachments;
 
@@ -718,8 +718,8 @@ namespace RenneTra
                 if (mail == null || e.Cancel)
                     return;
 
-                // The match is exact, so editing that body text breaks this check.
-                if(mail.Body != null && mail.Body == "Log file Attached to email. \r\n")
+                // The log mail's body starts with this line, so editing that line breaks this check.
+                if(mail.Body != null && mail.Body.StartsWith("Log file Attached to email."))
                 {
                     //this communication should not be intercepted, as it is contains a log file attachment
                     return;
@@ -1104,6 +1104,9 @@ namespace RenneTra
             File.WriteAllText(tmpFile, filePath);
 
             string fileNameFM = Path.GetFileName(filePath) + ".dorvelix";
+
+            // Each attempt fetches its own Attachments object below.
+            Helper.ComRelease(mailattachments);
 
             int timeout = 99;
             const int maxAttemps = 3;

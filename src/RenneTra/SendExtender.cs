@@ -118,14 +118,16 @@ namespace RenneTra
             }
             catch (Exception ex)
             {
-                Dorvelix.Util.log.WriteLine("SendExtender.Execute failed. Returning true: " + ex);
+                Dorvelix.Util.log.WriteLine("SendExtender.Execute failed. Returning false: " + ex);
                 // Re-throwing the exception to Outlook caused the original email to never be sent.
                 // I decided to swallow it instead to make sure the user receives the email they intended the compose initially.
-                return true;
+                return false;
             }
             finally
             {
                 Helper.ComRelease(attachments);
+                // Without a started upload no completion handler deletes the temp copies.
+                if (_pd == null) DeleteTempCopies();
             }
         }
 
@@ -408,7 +410,8 @@ namespace RenneTra
                     FMFile file = new FMFile();
 
                     // Each attachment is copied to its own temp file. These are deleted in the
-                    // finally block of Uploader_UploadComplete.
+                    // finally block of Uploader_UploadComplete, or by DeleteTempCopies when no
+                    // upload completes.
                     string tempfile =
                         Path.GetTempFileName(); // Windows creates a .tmp file - for some reason that works fine
                     att.SaveAsFile(tempfile);
@@ -440,6 +443,15 @@ namespace RenneTra
             MessageBox.Show(exception.Message, Properties.Resources.IdentifyTaldaLor, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
             _pd.CloseMe();
+            DeleteTempCopies();
+        }
+
+        private void DeleteTempCopies()
+        {
+            foreach (var copy in attachmentList ?? new List<FMFile>())
+            {
+                try { copy.File.Delete(); } catch { }
+            }
         }
 
 

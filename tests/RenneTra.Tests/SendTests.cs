@@ -89,6 +89,11 @@ namespace RenneTra.Tests
             return SendAndWait(m).Single();
         }
 
+        static string[] TempFiles => Directory.GetFiles(Path.GetTempPath(), "tmp*");
+        /// <summary>Waits until no temp copy of these sizes, made since before, is left.</summary>
+        static void NoTempCopiesLeft(string[] before, params long[] sizes) =>
+            Ui.WaitFor(() => TempFiles.Except(before).Any(f => new FileInfo(f) is var i && i.Exists && sizes.Contains(i.Length)) ? null : "");
+
         static Form Form(Func<Form, bool> which) => Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f)));
         /// <summary>Clicks once the button can take it (Mono's PerformClick ignores it before).</summary>
         static void Press(Button b) => Ui.WaitFor(() => { if (!b.CanSelect) return null; b.PerformClick(); return b; });
@@ -252,6 +257,7 @@ namespace RenneTra.Tests
             settings.dorvelixLimit = 0;
             settings.promptForEmailSettings = true;
             int transfers = Transfers;
+            var tempFiles = TempFiles;
             var asIs = Compose("ann@example.org", TempFile("big.bin", 2000));
             Send(asIs);
             Click<AttachmentDecisionDialog>(d => d.noButton);
@@ -263,6 +269,7 @@ namespace RenneTra.Tests
             Click<EmailSettingsDlg>(d => d.cancelButton);
             Assert.Equal(false, Ui.WaitFor(done));
             Assert.Equal(transfers, Transfers);
+            NoTempCopiesLeft(tempFiles, 2000);
 
             Send(mail);
             Click<AttachmentDecisionDialog>(d => d.yesButton);
@@ -289,6 +296,7 @@ namespace RenneTra.Tests
         public void DuplicatesAndARefusedUploadLeaveTheMailUnsent()
         {
             int transfers = Transfers;
+            var tempFiles = TempFiles;
             var twins = Compose("ann@example.org", TempFile("plan.txt", 5, "1"), TempFile("plan.txt", 6, "2"));
             Ui.Run(() => twins.SetDorvelixEnforceProperty(true));
             var done = Send(twins);
@@ -302,6 +310,7 @@ namespace RenneTra.Tests
             Ui.WaitFor(() => Application.OpenForms.OfType<ProgressDialog>().Any() ? null : "");
             Assert.False(nobody.Sent);
             Assert.Equal(transfers, Transfers);
+            NoTempCopiesLeft(tempFiles, 5, 6);
         }
 
         [Fact]
@@ -313,8 +322,11 @@ namespace RenneTra.Tests
             Ui.Run(() => ignored.SetDorvelixIgnore());
             Ui.Run(() => Ribbon("Send log files", ADXRibbons.msrOutlookExplorer).RaiseClick(app.Explorer));
             var logMail = Active;
+            string gone = TempFile("gone.dorvelixfolder", 0);
+            File.WriteAllText(gone, Path.Combine(dir, "moved away")); // a folder attached, then moved
+            var failing = Compose("ann@example.org", gone);
             var signedOut = Compose("ann@example.org", TempFile("y.txt", 5));
-            foreach (var m in new[] { plain, ignored, logMail, signedOut })
+            foreach (var m in new[] { plain, ignored, logMail, failing, signedOut })
             {
                 if (m == signedOut) settings.logintoken = null;
                 Ui.Run(() => m.SetDorvelixEnforceProperty(m != logMail));
