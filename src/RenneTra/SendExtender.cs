@@ -409,9 +409,8 @@ namespace RenneTra
 
                     FMFile file = new FMFile();
 
-                    // Each attachment is copied to its own temp file. These are deleted in the
-                    // finally block of Uploader_UploadComplete, or by DeleteTempCopies when no
-                    // upload completes.
+                    // Each attachment is copied to its own temp file. DeleteTempCopies deletes them,
+                    // from the finally block of Uploader_UploadComplete or when no upload completes.
                     string tempfile =
                         Path.GetTempFileName(); // Windows creates a .tmp file - for some reason that works fine
                     att.SaveAsFile(tempfile);
@@ -448,9 +447,19 @@ namespace RenneTra
 
         private void DeleteTempCopies()
         {
-            foreach (var copy in attachmentList ?? new List<FMFile>())
+            if (attachmentList != null && attachmentList.Any())
             {
-                try { copy.File.Delete(); } catch { }
+                foreach (var att2 in attachmentList)
+                {
+                    try
+                    {
+                        if (att2.File.Exists)
+                        {
+                            att2.File.Delete();
+                        }
+                    }
+                    catch { }
+                }
             }
         }
 
@@ -667,20 +676,7 @@ namespace RenneTra
                     }
                 }
 
-                if (attachmentList != null && attachmentList.Any())
-                {
-                    foreach (var att2 in attachmentList)
-                    {
-                        try
-                        {
-                            if (att2.File.Exists)
-                            {
-                                att2.File.Delete();
-                            }
-                        }
-                        catch { }
-                    }
-                }
+                DeleteTempCopies();
             }
         }
 

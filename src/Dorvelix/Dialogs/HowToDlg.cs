@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using RenneTra.Dialogs;
-using RenneTra.Util;
 
 namespace Dorvelix.Dialogs
 {
@@ -12,11 +11,7 @@ namespace Dorvelix.Dialogs
         public HowToDlg() : base("The how-to guide is on the Dorvelix web site and opens in your browser. It shows how to send large files from Outlook: attach them as usual, or with Attach File and Attach Folder on the Dorvelix tab, and they go through Dorvelix when you send.", null)
         {
             Text = "How to use the Dorvelix Outlook Add-in";
-            closeButton = AddButton("Close", DialogResult.Cancel);
-            openGuideButton = AddButton("Open the guide", DialogResult.OK);
-            AcceptButton = openGuideButton;
-            CancelButton = closeButton;
-            openGuideButton.Click += (s, e) => WebUtil.OpenUrl("/howto");
+            (openGuideButton, closeButton) = AddOpenPageButtons("Open the guide", "Close", "/howto");
         }
     }
 }

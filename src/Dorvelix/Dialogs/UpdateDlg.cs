@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Dorvelix.Conf;
 using RenneTra.Dialogs;
-using RenneTra.Util;
 
 namespace Dorvelix.Dialogs
 {
@@ -14,11 +13,7 @@ namespace Dorvelix.Dialogs
         public UpdateDlg(Settings settings) : base("A newer version of the Dorvelix Outlook Add-in is out. Download it from the Dorvelix web site and install it while Outlook is closed.", null)
         {
             Text = "Dorvelix Outlook Add-in update";
-            laterButton = AddButton("Later", DialogResult.Cancel);
-            downloadButton = AddButton("Download", DialogResult.OK);
-            AcceptButton = downloadButton;
-            CancelButton = laterButton;
-            downloadButton.Click += (s, e) => WebUtil.OpenUrl("/download");
+            (downloadButton, laterButton) = AddOpenPageButtons("Download", "Later", "/download");
             Load += (s, e) =>
             {
                 settings.updateDate = DateTime.Today;

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using RenneTra.Util;
 
 namespace RenneTra.Dialogs
 {
@@ -51,6 +52,17 @@ namespace RenneTra.Dialogs
             button.Location = new Point(right - button.Width, ClientSize.Height - 40);
             Controls.Add(button);
             return button;
+        }
+
+        /// <summary>A dismiss button (Escape) and, left of it, one that opens this page of the service (Enter).</summary>
+        protected (Button open, Button dismiss) AddOpenPageButtons(string openText, string dismissText, string page)
+        {
+            var dismiss = AddButton(dismissText, DialogResult.Cancel);
+            var open = AddButton(openText, DialogResult.OK);
+            AcceptButton = open;
+            CancelButton = dismiss;
+            open.Click += (s, e) => WebUtil.OpenUrl(page);
+            return (open, dismiss);
         }
     }
 
