@@ -254,7 +254,7 @@ namespace RenneTra
             this.adxRibbonButton_Sent.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButton_Sent.Ribbons = AddinExpress.MSO.ADXRibbons.msrOutlookMailRead | AddinExpress.MSO.ADXRibbons.msrOutlookMailCompose | AddinExpress.MSO.ADXRibbons.msrOutlookExplorer;
             this.adxRibbonButton_Sent.Size = AddinExpress.MSO.ADXRibbonXControlSize.Large;
-            this.adxRibbonButton_Sent.OnClick += new ADXRibbonOnAction_EventHandler(this.adxRibbonButton1_OnClick);
+            this.adxRibbonButton_Sent.OnClick += new ADXRibbonOnAction_EventHandler(this.adxRibbonButton_Sent_OnClick);
             // 
             // adxRibbonButton_Inbox
             // 
@@ -265,7 +265,7 @@ namespace RenneTra
             this.adxRibbonButton_Inbox.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.adxRibbonButton_Inbox.Ribbons = AddinExpress.MSO.ADXRibbons.msrOutlookMailRead | AddinExpress.MSO.ADXRibbons.msrOutlookMailCompose | AddinExpress.MSO.ADXRibbons.msrOutlookExplorer;
             this.adxRibbonButton_Inbox.Size = AddinExpress.MSO.ADXRibbonXControlSize.Large;
-            this.adxRibbonButton_Inbox.OnClick += new ADXRibbonOnAction_EventHandler(this.adxRibbonButton2_OnClick);
+            this.adxRibbonButton_Inbox.OnClick += new ADXRibbonOnAction_EventHandler(this.adxRibbonButton_Inbox_OnClick);
             // 
             // adxRibbonGroup2
             // 
@@ -471,8 +471,8 @@ namespace RenneTra
             try
             {
                 //This opens a disclaimer window that sends the user to the how to guide
-                HowToDlg finishDialog = new HowToDlg();
-                finishDialog.ShowDialog();
+                HowToDlg howToDialog = new HowToDlg();
+                howToDialog.ShowDialog();
             }
             catch (Exception err)
             {
@@ -521,7 +521,7 @@ namespace RenneTra
 
         private void _sendLogBtn_Click(object sender)
         {
-            Outlook.Attachment zipFileAttachment = null;
+            Outlook.Attachment logFileAttachment = null;
             Outlook.Attachments mailattachments = null;
             Outlook.MailItem logMail = null;
             try
@@ -550,7 +550,7 @@ namespace RenneTra
                 mailattachments = logMail.Attachments;
 
                 //attach log file
-                zipFileAttachment = mailattachments.Add(log.LogFileName(), Outlook.OlAttachmentType.olByValue, 1, Path.GetFileName(log.LogFileName()));
+                logFileAttachment = mailattachments.Add(log.LogFileName(), Outlook.OlAttachmentType.olByValue, 1, Path.GetFileName(log.LogFileName()));
                 logMail.Display(Type.Missing);
                 logMail.Save();
             }
@@ -560,7 +560,7 @@ namespace RenneTra
             }
             finally
             {
-                Helper.ComRelease(zipFileAttachment);
+                Helper.ComRelease(logFileAttachment);
                 Helper.ComRelease(mailattachments);
                 Helper.ComRelease(logMail);
             }
@@ -678,8 +678,8 @@ namespace RenneTra
                 using (var result = e.Result) doc.Load(result);
                 // If the node is missing this throws, and the catch drops the update check.
                 String newestVersion = doc.SelectSingleNode("/Settings/root/newestversion/text()").Value;
-                Version newVersion = new Version(Properties.Resources.Version);
-                if (newVersion.CompareTo(new Version(newestVersion)) < 0)
+                Version currentVersion = new Version(Properties.Resources.Version);
+                if (currentVersion.CompareTo(new Version(newestVersion)) < 0)
                 {
                     log.WriteLine("Update found - latest version is " + newestVersion + " - current version is " + Properties.Resources.Version);
                     // Asks again only once 14 days have passed since settings.updateDate. For
@@ -848,13 +848,13 @@ namespace RenneTra
                 {
                     foreach (string fileName in openFileDialog.FileNames)
                     {
-                        Outlook.Attachment zipFileAttachment = null;
-                        Outlook.Attachment attachment2 = null;
+                        Outlook.Attachment fileAttachment = null;
+                        Outlook.Attachment placeholderAttachment = null;
                         try
                         {
                             // The first try adds the real file. Any exception here is treated as
                             // the Exchange size limit being exceeded.
-                            zipFileAttachment = mailattachments.Add(fileName, Outlook.OlAttachmentType.olByValue, 1, System.IO.Path.GetFileName(fileName));
+                            fileAttachment = mailattachments.Add(fileName, Outlook.OlAttachmentType.olByValue, 1, System.IO.Path.GetFileName(fileName));
                             log.WriteLine(System.IO.Path.GetFileName(fileName) + " added successfully");
                             continue;
                         }
@@ -887,7 +887,7 @@ namespace RenneTra
                                 // Actually add the invalid attachment now, so that Exchange wont
                                 // stop it, then remove it later in the code.
                                 string fileNameFM = System.IO.Path.GetFileName(fileName) + ".dorvelix";
-                                attachment2 = mailattachments.Add(tmpFile, Outlook.OlAttachmentType.olByValue, 1, fileNameFM);
+                                placeholderAttachment = mailattachments.Add(tmpFile, Outlook.OlAttachmentType.olByValue, 1, fileNameFM);
 
                                 log.WriteLine("added " + fileName + " successfully as " + fileNameFM);
                             }
@@ -902,8 +902,8 @@ namespace RenneTra
                         }
                         finally
                         {
-                            Helper.ComRelease(zipFileAttachment);
-                            Helper.ComRelease(attachment2);
+                            Helper.ComRelease(fileAttachment);
+                            Helper.ComRelease(placeholderAttachment);
                         }
                     }
                 }
@@ -963,12 +963,12 @@ namespace RenneTra
             }
         }
 
-        private void adxRibbonButton1_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButton_Sent_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             WebUtil.OpenUrl("/sent");
         }
 
-        private void adxRibbonButton2_OnClick(object sender, IRibbonControl control, bool pressed)
+        private void adxRibbonButton_Inbox_OnClick(object sender, IRibbonControl control, bool pressed)
         {
             WebUtil.OpenUrl("/inbox");
         }
@@ -1109,8 +1109,8 @@ namespace RenneTra
             Helper.ComRelease(mailattachments);
 
             int timeout = 99;
-            const int maxAttemps = 3;
-            for (int i = 1; i <= maxAttemps; i++)
+            const int maxAttempts = 3;
+            for (int i = 1; i <= maxAttempts; i++)
             {
                 Outlook.Attachment attachment = null;
                 try
@@ -1128,7 +1128,7 @@ namespace RenneTra
                     log.WriteLine($"Custom attempt #{i} failed - there are {mailattachments.Count} attachment(s).\r\nFile {filePath} as {fileNameFM};\r\nTemp file: {tmpFile}\r\nError: {ex}");
                     // Rethrows only on the last attempt, so earlier failures never reach the
                     // caller.
-                    if (i == maxAttemps) throw;
+                    if (i == maxAttempts) throw;
 
                     Thread.Sleep(timeout);
                     // Doubles the wait for the next try: 99, then 198.
