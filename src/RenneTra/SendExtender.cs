@@ -338,11 +338,11 @@ namespace RenneTra
 
                 // Relative paths are taken against the folder's parent, so the folder's own name
                 // lies under the base. A root folder has no parent and becomes its own base.
-                var PathInMail = Dorvelix.Util.Helper.GetRelativePath(file.DirectoryName, (di.Parent != null ? di.Parent.FullName : di.FullName));
+                var pathInUpload = Dorvelix.Util.Helper.GetRelativePath(file.DirectoryName, (di.Parent != null ? di.Parent.FullName : di.FullName));
                 up.AddFileToUploadQueue(new FMFile()
                 {
                     File = file,
-                    PathInUpload = PathInMail
+                    PathInUpload = pathInUpload
                 });
             }
         }
@@ -449,13 +449,13 @@ namespace RenneTra
         {
             if (attachmentList != null && attachmentList.Any())
             {
-                foreach (var att2 in attachmentList)
+                foreach (var fmFile in attachmentList)
                 {
                     try
                     {
-                        if (att2.File.Exists)
+                        if (fmFile.File.Exists)
                         {
-                            att2.File.Delete();
+                            fmFile.File.Delete();
                         }
                     }
                     catch { }
@@ -482,7 +482,6 @@ namespace RenneTra
             MailItem mailItem = null;
             Recipients recipients = null;
             Attachments att = null;
-            List<FileInfo> tempFileList = null;
 
             try
             {
@@ -500,11 +499,11 @@ namespace RenneTra
                     // Only the first <body ...>...</body> region is rewritten (lazy match,
                     // Singleline so it spans lines). If the HTML has no body element, the match is
                     // empty and the prefix has nowhere to go.
-                    Match matchBody = System.Text.RegularExpressions.Regex.Match(mailItem.HTMLBody, "<body.*?</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                    Match matchBody = Regex.Match(mailItem.HTMLBody, "<body.*?</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
                     
-                    // Keep the original opening tag with its attributes. Line 445 turns it into a
-                    // bare "<body>" so that line 448 can find it with a plain string search and
-                    // put it back followed by the prefix.
+                    // Keep the original opening tag with its attributes. The next Replace turns it
+                    // into a bare "<body>" so that a plain string search can find it and put it
+                    // back followed by the prefix.
                     string strBody = Regex.Match(matchBody.ToString(), "<( )*body([^>])*>", RegexOptions.Singleline | RegexOptions.IgnoreCase).ToString();
 
                     strNewBody = Regex.Replace(matchBody.ToString(), "<( )*body([^>])*>", "<body>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
@@ -661,21 +660,6 @@ namespace RenneTra
                 Helper.ComRelease(att);
                 // Cleanup runs even if a send throws. Delete errors are swallowed so that one
                 // locked file doesn't stop the others from being removed.
-                if(tempFileList!= null)
-                {
-                    foreach (var fileInfo in tempFileList)
-                    {
-                        try
-                        {
-                            if (File.Exists(fileInfo.FullName))
-                            {
-                                File.Delete(fileInfo.FullName);
-                            }
-                        }
-                        catch { }
-                    }
-                }
-
                 DeleteTempCopies();
             }
         }
@@ -756,8 +740,7 @@ namespace RenneTra
                 mailbody += Environment.NewLine;
             }
 
-            var visibleMailBody = mailbody;
-            return visibleMailBody + Environment.NewLine;
+            return mailbody + Environment.NewLine;
         }
 
         private bool ShowAllRecipients()
