@@ -69,38 +69,38 @@ namespace Dorvelix.Util
                 bool found = false;
 
                 Outlook.NameSpace ns = null;
-                Outlook.MAPIFolder inbox = null;
-                Outlook.MAPIFolder folder_Inbox = null;
-                Outlook.MAPIFolder SelectedFolder = null;
+                Outlook.MAPIFolder outboxParent = null;
+                Outlook.MAPIFolder outbox = null;
+                Outlook.MAPIFolder selectedFolder = null;
 
                 ns = outlookApp.GetNamespace("MAPI");
                 //Retrieve the Outbox folder
-                folder_Inbox = ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderOutbox);
+                outbox = ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderOutbox);
                 // The folder's Parent is searched so that the dedicated outbox is a sibling of the
                 // default Outbox in the same store.
-                inbox = (Outlook.MAPIFolder)folder_Inbox.Parent;
+                outboxParent = (Outlook.MAPIFolder)outbox.Parent;
                 // This value is always overwritten by the loop or by the creation step, so the
                 // object is released at once.
-                SelectedFolder = ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderOutbox);
-                ComRelease(SelectedFolder);
+                selectedFolder = ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderOutbox);
+                ComRelease(selectedFolder);
 
                 try
                 {
                     //Iterate through the Folders collection of the parent folder
-                    for (var i = 1; i <= inbox.Folders.Count; i++)
+                    for (var i = 1; i <= outboxParent.Folders.Count; i++)
                     {
-                        SelectedFolder = inbox.Folders[i];
+                        selectedFolder = outboxParent.Folders[i];
                         // Folders are matched by exact display name, so a renamed folder is not
                         // found and a new one is created next to it.
-                        if (SelectedFolder.Name == "Dorvelix Outbox")
+                        if (selectedFolder.Name == "Dorvelix Outbox")
                         {
                             found = true;
                             break;
                         }
                         // Every folder that does not match is released at once, so only the
                         // matching folder is still referenced when the loop exits.
-                        if (SelectedFolder != null) ComRelease(SelectedFolder);
-                        SelectedFolder = null;
+                        if (selectedFolder != null) ComRelease(selectedFolder);
+                        selectedFolder = null;
                     }
                 }
                 catch (System.Exception e)
@@ -113,13 +113,13 @@ namespace Dorvelix.Util
                 {
                     // The new folder is created with the Inbox folder type, so it holds mail
                     // items.
-                    SelectedFolder = inbox.Folders.Add("Dorvelix Outbox", Outlook.OlDefaultFolders.olFolderInbox);
+                    selectedFolder = outboxParent.Folders.Add("Dorvelix Outbox", Outlook.OlDefaultFolders.olFolderInbox);
                 }
 
                 try
                 {
-                    if (folder_Inbox != null) ComRelease(folder_Inbox);
-                    if (inbox != null) ComRelease(inbox);
+                    if (outbox != null) ComRelease(outbox);
+                    if (outboxParent != null) ComRelease(outboxParent);
                     if (ns != null) ComRelease(ns);
                 }
                 catch (System.Exception e)
@@ -128,7 +128,7 @@ namespace Dorvelix.Util
                 }
 
                 // The caller owns the returned folder and must release it.
-                return SelectedFolder;
+                return selectedFolder;
             }
             catch (System.Exception ex)
             {
@@ -167,19 +167,19 @@ namespace Dorvelix.Util
 
         internal static MailItem GetMailItemFromStamp(Microsoft.Office.Interop.Outlook._Application outlookApp, string stamp)
         {
-            MAPIFolder SelectedFolder = Helper.GetDorveLixOutbox(outlookApp);
+            MAPIFolder selectedFolder = Helper.GetDorveLixOutbox(outlookApp);
             MailItem item = null;
-            if (SelectedFolder == null) return null;
+            if (selectedFolder == null) return null;
             
             // The count is read once before the loop, so items added or removed during the scan
             // are not reflected.
-            int itemCount = SelectedFolder.Items.Count;
-            log.WriteLine("Found " + itemCount + " mail items in " + SelectedFolder.Name + ". Looking for stamp: " + stamp);
+            int itemCount = selectedFolder.Items.Count;
+            log.WriteLine("Found " + itemCount + " mail items in " + selectedFolder.Name + ". Looking for stamp: " + stamp);
             try
             {
                 for (int i = 1; i <= itemCount; i++)
                 {
-                    item = SelectedFolder.Items[i] as MailItem;
+                    item = selectedFolder.Items[i] as MailItem;
 
                     if (item != null)
                     {
@@ -190,15 +190,15 @@ namespace Dorvelix.Util
                         UserProperty itemUserProp = itemUserProps.Find("DorveLixStamp", true);
                         if (itemUserProp != null)
                         {
-                            string itemPerviousURL = itemUserProp.Value?.ToString();
-                            if (itemPerviousURL == stamp)
+                            string itemStamp = itemUserProp.Value?.ToString();
+                            if (itemStamp == stamp)
                             {
-                                log.WriteLine("Item with subject \"" + item.Subject + "\" found. Correct Stamp found: " + itemPerviousURL);
+                                log.WriteLine("Item with subject \"" + item.Subject + "\" found. Correct Stamp found: " + itemStamp);
                                 // On a match the loop exits without releasing item, so the caller
                                 // becomes the owner of the returned MailItem.
                                 break;
                             }
-                            log.WriteLine("Item with subject \"" + item.Subject + "\" found. Stamp does not match: " + itemPerviousURL);
+                            log.WriteLine("Item with subject \"" + item.Subject + "\" found. Stamp does not match: " + itemStamp);
                         }
                         // This line is also logged after a stamp mismatch, because there is no
                         // else.
@@ -220,7 +220,7 @@ namespace Dorvelix.Util
             finally
             {
                 // Only the folder is released here. The matching item stays alive for the caller.
-                ComRelease(SelectedFolder);
+                ComRelease(selectedFolder);
             }
             return item;
         }
@@ -532,11 +532,11 @@ namespace Dorvelix.Util
                         // which is where the ANSI string pointer of the SPropValue sits. This
                         // layout works only in a 32-bit process, because every pointer here is cut
                         // to 32 bits by ToInt32.
-                        Marshal.WriteInt64(new IntPtr(coll.ToInt32() + 8), (Int64)(addrList.ToInt32()));
-                        Marshal.WriteInt32(rowset, (int)1);
-                        Marshal.WriteInt32(new IntPtr(rowset.ToInt32() + 4), (int)0);
-                        Marshal.WriteInt32(new IntPtr(rowset.ToInt32() + 8), (int)1);
-                        Marshal.WriteInt32(new IntPtr(rowset.ToInt32() + 12), (int)coll.ToInt32());
+                        Marshal.WriteInt64(new IntPtr(coll.ToInt32() + 8), addrList.ToInt32());
+                        Marshal.WriteInt32(rowset, 1);
+                        Marshal.WriteInt32(new IntPtr(rowset.ToInt32() + 4), 0);
+                        Marshal.WriteInt32(new IntPtr(rowset.ToInt32() + 8), 1);
+                        Marshal.WriteInt32(new IntPtr(rowset.ToInt32() + 12), coll.ToInt32());
 
                         try
                         {
@@ -544,7 +544,7 @@ namespace Dorvelix.Util
                             // name matches more than one entry. On success the provider rewrites
                             // the row in place, so the row count and the property array are read
                             // back from the same rowset buffer.
-                            if (ab.ResolveName(0, MAPI.MAPI_DIALOG, null, rowset) == 0)
+                            if (ab.ResolveName(0, MAPI.MAPI_DIALOG, null, rowset) == MAPI.S_OK)
                             {
                                 SPropValue val = new SPropValue();
 
@@ -569,14 +569,14 @@ namespace Dorvelix.Util
                                         uint low = (uint)(val.Value & 0xFFFFFFFFL);
                                         IntPtr value = new IntPtr((int)(val.Value >> 32));
 
-                                        if (ab.OpenEntry(low, value, IntPtr.Zero, 0, out objType, out user) == 0)
+                                        if (ab.OpenEntry(low, value, IntPtr.Zero, 0, out objType, out user) == MAPI.S_OK)
                                         {
                                             try
                                             {
                                                 // The proxy addresses are multi-valued ANSI strings.
                                                 // The low half of Value is the count, and the high
                                                 // half points to an array of 4-byte string pointers.
-                                                if (MAPI.HrGetOneProp(user, MAPI.PR_EMS_AB_PROXY_ADDRESSES, out prop) == 0)
+                                                if (MAPI.HrGetOneProp(user, MAPI.PR_EMS_AB_PROXY_ADDRESSES, out prop) == MAPI.S_OK)
                                                 {
                                                     SPropValue val2 = (SPropValue)Marshal.PtrToStructure(prop, typeof(SPropValue));
                                                     int count = (int)(val2.Value & 0xFFFFFFFFL);
@@ -641,7 +641,7 @@ namespace Dorvelix.Util
         /// <returns>The Outlook address book interface (IAddrBook).</returns>
         private static IAddrBook GetAddrBook()
         {
-            if (MAPI.MAPIInitialize(IntPtr.Zero) == 0)
+            if (MAPI.MAPIInitialize(IntPtr.Zero) == MAPI.S_OK)
             {
                 IntPtr session = IntPtr.Zero;
                 // The first logon tries to share a session that is already running. If that yields
