@@ -13,7 +13,7 @@ namespace RenneTra.Util
             try
             {
                 Settings settings = Settings.Instance;
-                string url = Dorvelix.Authenticator.GetEnvironment().TrimEnd('/') + path;
+                string url = Dorvelix.Authenticator.GetEnvironment() + path;
                 if (settings.CredentialsStored())
                     url += (url.Contains("?") ? "&" : "?") + "token=" + Uri.EscapeDataString(settings.logintoken);
                 log.WriteLine("Opening " + path + " in the browser");
